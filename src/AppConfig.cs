@@ -10,8 +10,8 @@ namespace AiRunner;
 public class AppConfig
 {
     /// <summary>
-    /// Values other than "dark" or "light" are not normalized here; the theme lookup in MainWindow
-    /// indexes Themes directly, so any other string throws there.
+    /// Values other than "dark" or "light" are not normalized here; MainWindow draws any value but
+    /// "light" as dark.
     /// </summary>
     public string Theme { get; set; } = "dark";                 // dark | light
     public string Lang { get; set; } = "tr";                     // tr | en

@@ -98,10 +98,9 @@ public partial class MainWindow : Window
 
     private static Brush Br(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
     /// <summary>
-    /// Unlike Lang, the theme is not normalized: an unknown stored theme throws
-    /// KeyNotFoundException.
+    /// Like Lang, any stored theme other than "light" is treated as dark, as Bubble.Retheme does.
     /// </summary>
-    private string T(string key) => Themes[_config.Theme][key];   // theme-aware color lookup
+    private string T(string key) => Themes[_config.Theme == "light" ? "light" : "dark"][key];   // theme-aware color lookup
 
     // ─────────────────────────────── i18n / theme ───────────────────────────────
     private void ApplyLanguage()
