@@ -260,6 +260,8 @@ public partial class MainWindow : Window
 
     private void ClearBtn_Click(object sender, RoutedEventArgs e)
     {
+        // A running request belongs to the cleared conversation, so it is canceled with it.
+        _cts?.Cancel();
         _bubbles.Clear();
         _history.Clear();
         StatusLbl.Text = S("cleared");
