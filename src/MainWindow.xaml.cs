@@ -109,10 +109,10 @@ public partial class MainWindow : Window
         KeyLinkBtn.Content = S("getKey");
         // The button shows the language it switches to, not the current one.
         LangBtn.Content = Lang == "tr" ? "EN" : "TR"; // current lang → offer the other
-        Lbl1.Text = S("provider");
-        Lbl2.Text = S("model");
-        Lbl3.Text = S("apiKey");
-        Lbl4.Text = S("baseUrl");
+        ProviderLbl.Text = S("provider");
+        ModelLbl.Text = S("model");
+        KeyLbl.Text = S("apiKey");
+        BaseUrlLbl.Text = S("baseUrl");
         SendBtn.Content = _busy ? S("stop") : S("send");
         UpdateThemeButtonText();
 
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         StatusBar.Background = Br(T("header"));
         ChatScroll.Background = Br(T("root"));
         TitleLbl.Foreground = Br(T("title"));
-        foreach (var l in new TextBlock[] { Lbl1, Lbl2, Lbl3, Lbl4 }) l.Foreground = Br(T("muted"));
+        foreach (var l in new TextBlock[] { ProviderLbl, ModelLbl, KeyLbl, BaseUrlLbl }) l.Foreground = Br(T("muted"));
         StatusLbl.Foreground = Br(T("muted"));
         UpdateThemeButtonText();
 
